@@ -77,6 +77,9 @@ namespace TelraRix
             path = Path.Combine(directory, "identity-preferences.json");
         }
 
+        /// <summary>
+        /// \A and \z reject a trailing newline, which $ would accept.
+        /// </summary>
         public static void ValidateNickname(string name)
         {
             // Whitespace is tested first so it gets its own message. \A and \z anchor the whole
@@ -86,6 +89,12 @@ namespace TelraRix
             if (!Regex.IsMatch(name, @"\A[A-Za-z0-9_]{3,16}\z")) throw new InvalidOperationException("昵称须为 3–16 位英文字母、数字或下划线，不能含空格或中文。");
         }
 
+        /// <summary>
+        /// The strict UTF-8 decoder throws on invalid bytes. The version is read from the raw dictionary
+        /// before typed deserialization. Version 1's "pcl" mode maps to "microsoft". An empty nickname is
+        /// allowed, and recents must be at most 8 distinct names. Every failure becomes the same message,
+        /// and a loaded record always reports schemaVersion 2.
+        /// </summary>
         public IdentityPreferences Load()
         {
             EnsureNoReparse(path);
@@ -124,6 +133,13 @@ namespace TelraRix
             }
         }
 
+        /// <summary>
+        /// The lock file is held with FileShare.None for the whole read-modify-write. An unreadable
+        /// existing file goes to a unique corrupt backup, so it never replaces previous.json. Recents start
+        /// with the new offline name, then older names in order, without duplicates and capped at 8. For
+        /// example, [abc, bob, cat] becomes [bob, abc, cat] when bob is chosen. Microsoft mode keeps the
+        /// last nickname.
+        /// </summary>
         public IdentityPreferences Save(LaunchIdentity identity)
         {
             if (identity == null || (identity.mode != "offline" && identity.mode != "microsoft")) throw new InvalidOperationException("请选择离线昵称或微软正版。");
@@ -206,6 +222,9 @@ namespace TelraRix
         }
     }
 
+    /// <summary>
+    /// The struct must match the native layout, and Length must be set before the call.
+    /// </summary>
     public static class MemoryPolicy
     {
         /// <summary>
@@ -233,6 +252,9 @@ namespace TelraRix
         public const int Default = 10240;
         public const int SystemReserve = 2048;
 
+        /// <summary>
+        /// Returns 0 when the query fails; callers treat values of 0 or less as unknown.
+        /// </summary>
         public static int GetTotalPhysicalMiB()
         {
             try
@@ -248,6 +270,10 @@ namespace TelraRix
             return 0;
         }
 
+        /// <summary>
+        /// Steps are 1 GiB from 2 to 16 GiB, then 2 GiB up to 32 GiB. So 17,408 is rejected and 18,432 is
+        /// accepted.
+        /// </summary>
         public static bool IsSelectable(int requestedMiB)
         {
             // For example, 9216 is allowed, 17408 is rejected because steps above 16 GiB are 2
@@ -255,6 +281,11 @@ namespace TelraRix
             return requestedMiB >= Minimum && requestedMiB <= Maximum && requestedMiB % 1024 == 0 && (requestedMiB <= 16 * 1024 || requestedMiB % 2048 == 0);
         }
 
+        /// <summary>
+        /// Total minus the 2 GiB reserve, floored to whole GiB, capped at 32 GiB, and floored to an even
+        /// GiB above 16. For example, 20,000 gives 17,952, then 17,408, then 16,384. A total of 16,300
+        /// gives 13,312.
+        /// </summary>
         public static int MaximumMiB(int totalMiB)
         {
             if (totalMiB <= 0) return 0;
@@ -264,6 +295,11 @@ namespace TelraRix
             return raw <= 16 * 1024 ? raw : (raw / 2048) * 2048;
         }
 
+        /// <summary>
+        /// Half the total, floored to whole GiB, capped at 6 GiB and at the machine maximum. For example,
+        /// 16,300 gives 7,168, then 6,144, while 8,192 gives 4,096. A total of 4,096 yields exactly 2,048,
+        /// and anything lower throws.
+        /// </summary>
         public static int RecommendedMiB(int totalMiB)
         {
             if (totalMiB <= 0) throw new InvalidOperationException("无法读取本机物理内存，暂不能确认安全上限；请重新打开启动器后再试。");
@@ -279,6 +315,10 @@ namespace TelraRix
             if (requestedMiB != 0 && !IsSelectable(requestedMiB)) throw new InvalidOperationException("请选择 2–16 GB（每 1 GB）或 18–32 GB（每 2 GB），也可选择自动推荐。");
         }
 
+        /// <summary>
+        /// An explicit choice above the machine maximum throws instead of being lowered. Zero resolves to
+        /// the recommendation.
+        /// </summary>
         public static int Resolve(int requestedMiB, int totalMiB)
         {
             ValidateSelection(requestedMiB);
@@ -308,6 +348,10 @@ namespace TelraRix
             path = Path.Combine(directory, "runtime-preferences.json");
         }
 
+        /// <summary>
+        /// A missing file and a missing key both yield 10 GiB unvalidated against installed memory, which
+        /// Resolve checks later. A stored 0 means automatic.
+        /// </summary>
         private Dictionary<string, object> Read()
         {
             IdentityPreferencesStore.EnsureNoReparse(path);
@@ -332,6 +376,10 @@ namespace TelraRix
             catch { throw new InvalidOperationException("运行内存偏好无法读取。请重新选择；保存时会保留原记录备份。"); }
         }
 
+        /// <summary>
+        /// The payload is capped at the same 16,384 bytes that Read accepts. Unknown keys in a readable
+        /// document are kept. The reparse check is repeated just before the replace.
+        /// </summary>
         public void Save(int requestedMiB)
         {
             MemoryPolicy.ValidateSelection(requestedMiB);

@@ -116,8 +116,9 @@ namespace TelraRix
                     throw new LauncherException("检测到重解析点/链接，拒绝跨目录读写：" + current);
                 // Trimming first makes "D:\a\" step to "D:\" instead of repeating "D:\a". A null
                 // result ends the while loop, and the equality test stops a parent that equals its
-                // child.
-                string parent = Path.GetDirectoryName(current.TrimEnd(Path.DirectorySeparatorChar));
+                // child. A Unix root trims to "", which has no parent.
+                string trimmed = current.TrimEnd(Path.DirectorySeparatorChar);
+                string parent = trimmed.Length == 0 ? null : Path.GetDirectoryName(trimmed);
                 if (string.Equals(parent, current, StringComparison.OrdinalIgnoreCase)) break;
                 current = parent;
             }

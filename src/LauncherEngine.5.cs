@@ -240,6 +240,12 @@ namespace TelraRix
             return op;
         }
 
+        /// <summary>
+        /// Applies the next manifest in place over the active generation and returns its root. The
+        /// plan, both manifests and the prior ownership and state bytes are written durably before
+        /// the state names this transaction, so an interruption at any later point can be
+        /// recovered.
+        /// </summary>
         private string TransactionalUpdate(Manifest supplied, CancellationToken token,
             Action<UpdateProgress> progress)
         {

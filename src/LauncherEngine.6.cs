@@ -84,6 +84,11 @@ namespace TelraRix
             using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(new UTF8Encoding(false).GetBytes(value))).Replace("-", "").ToLowerInvariant();
         }
 
+        /// <summary>
+        /// The file is checked again just before and just after the temp write, so an edit made meanwhile
+        /// stops the overwrite. A file that already holds the seed is left alone. The temp file is removed
+        /// in finally on every failure path.
+        /// </summary>
         private void WriteKnownPclSeed(string path, string originalHash, string contents, CancellationToken token, params string[] previousHashes)
         {
             // The file must still be in a known seed state, or the write is refused.

@@ -30,6 +30,10 @@ public sealed partial class LauncherEngine {
     /// opens.
     /// </summary>
     const int MaxManifestBytes = 32 * 1024 * 1024;
+    /// <summary>
+    /// The limits nest: 65536 chunks of at most 16 MiB would allow 1 TiB, so the 16 GiB
+    /// per-file cap is reached first, and 128 GiB bounds the whole install.
+    /// </summary>
     const long MaxFileBytes = 16L * 1024 * 1024 * 1024;
     const long MaxInstallBytes = 128L * 1024 * 1024 * 1024;
     const long MaxChunkBytes = 16L * 1024 * 1024;
@@ -48,6 +52,10 @@ public sealed partial class LauncherEngine {
     const string PackagedR21RemoteHash = "0fca0aa99453dd53ce9aa32911f29c26ab5db6fb8b8a6189e09522a14f7674be";
     const string PackagedR21Hash = "b8f889bb46020ef8d0468ac5f83331a9ba225daac6b026c288ce058a4f0d7979";
     const string PackagedR21Generation = "g-34721a0000001706";
+    /// <summary>
+    /// R22 and R24 take the R21 manifest digest as their remote digest instead of one of their
+    /// own, so changing PackagedR21Hash changes all three.
+    /// </summary>
     const string PackagedR22RemoteHash = PackagedR21Hash;
     const string PackagedR22Hash = "c052c3d4c5be81ee6da1f50db835bc0acecf685b17ac96fb990eef6d09b0babc";
     const string PackagedR22Generation = "g-34822a0000001707";
@@ -347,6 +355,10 @@ public sealed partial class LauncherEngine {
         if (!string.IsNullOrEmpty(Config.launchArguments)) throw new LauncherException("启动参数只能由本地已审核构建器生成，配置与清单不能提供外部命令。");
         if (!string.IsNullOrEmpty(Config.launchWorkingDirectory)) ValidateRelative(Config.launchWorkingDirectory);
     }
+    /// <summary>
+    /// One lease covers both first-use registration and the check, so another operation cannot
+    /// change state between them.
+    /// </summary>
     public Manifest Check(CancellationToken token, Action<UpdateProgress> progress) {
         // The lease is disposed even on exceptions, and it covers both first registration and the
         // check.

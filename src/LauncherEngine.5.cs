@@ -693,7 +693,9 @@ namespace TelraRix
                         throw new LauncherException("下载文件不能离开既有 HTTPS 源。");
                     HttpWebRequest request = NewRequest(req);
                     // Cancelling the token aborts the request, interrupting a blocked response or
-                    // read.
+                    // read. The WebException that the abort raises is reported as the cancellation.
+                    try
+                    {
                     using (token.Register(request.Abort))
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
@@ -705,6 +707,8 @@ namespace TelraRix
                         using (Stream stream = response.GetResponseStream())
                         { CopyBounded(stream, output, file, token, progress, prior, total, "download", "下载 "); }
                     }
+                    }
+                    catch (WebException) when (token.IsCancellationRequested) { token.ThrowIfCancellationRequested(); }
                 }
                 output.Flush(true);
             }

@@ -700,7 +700,7 @@ namespace TelraRix
                 {
                     string full = Path.GetFullPath(entry);
                     NoReparse(full);
-                    if (!Path.IsPathRooted(entry) || !full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (!Path.IsPathRooted(entry) || !full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new NativeLaunchException("Java classpath/module-path 离开受管客户端。");
                     RequireFile(full, "Java classpath/module-path 库");
                 }
@@ -871,8 +871,8 @@ namespace TelraRix
         {
             RelativePath(relative);
             // The trailing backslash keeps a sibling such as C:\ab from passing as inside C:\a.
-            string parentFull = Path.GetFullPath(parent).TrimEnd('\\') + "\\";
-            string full = Path.GetFullPath(Path.Combine(parentFull, relative.Replace('/', '\\')));
+            string parentFull = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(parentFull, relative.Replace('/', Path.DirectorySeparatorChar)));
             // Full paths of 248 characters or more are rejected to stay within classic Windows
             // path limits.
             if (!full.StartsWith(parentFull, StringComparison.OrdinalIgnoreCase) || full.Length >= 248)

@@ -466,7 +466,8 @@ namespace TelraRix
         }
         /// <summary>
         /// Accepts only a drive-rooted path (for example "C:\" or "C:/") or a path starting with
-        /// two backslashes, shorter than 248 characters. The path may contain no quotes, no control
+        /// two backslashes (or, where the separator is '/', a path rooted at "/"), shorter than 248
+        /// characters. The path may contain no quotes, no control
         /// characters, and no "." or ".." segments, and the full form is returned. Any other
         /// parsing error becomes a single format message.
         /// </summary>
@@ -475,7 +476,7 @@ namespace TelraRix
             try
             {
                 if (string.IsNullOrEmpty(path) || path.Length >= 248 || path.IndexOf('"') >= 0 || path.Any(c => char.IsControl(c)) ||
-                    (!Regex.IsMatch(path, @"^[A-Za-z]:[\\/]") && !path.StartsWith(@"\\", StringComparison.Ordinal)))
+                    (!Regex.IsMatch(path, @"^[A-Za-z]:[\\/]") && !path.StartsWith(@"\\", StringComparison.Ordinal) && !(Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal))))
                     throw new LauncherException("Java 启动计划必须使用明确的绝对路径。");
                 foreach (string segment in path.Split(new[] { '\\', '/' })) if (segment == "." || segment == "..") throw new LauncherException("Java 启动计划不接受路径跳转片段。");
                 return Path.GetFullPath(path);

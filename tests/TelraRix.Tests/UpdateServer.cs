@@ -41,7 +41,7 @@ namespace TelraRix.Tests
             get
             {
                 for (string dir = AppDomain.CurrentDomain.BaseDirectory; dir != null; dir = Path.GetDirectoryName(dir.TrimEnd('/')))
-                    if (Directory.Exists(Path.Combine(dir, "stubs"))) return Path.Combine(dir, "stubs");
+                    if (Directory.Exists(Path.Combine(dir, "stubs", "update-server"))) return Path.Combine(dir, "stubs");
                 throw new DirectoryNotFoundException("stubs");
             }
         }

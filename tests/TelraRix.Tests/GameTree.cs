@@ -73,6 +73,39 @@ namespace TelraRix.Tests
             return MemoryPolicy.Resolve(new MemoryPreferencesStore(root, testMode).Load(), MemoryPolicy.GetTotalPhysicalMiB());
         }
 
+        /// <summary>
+        /// A normal-mode client with this game tree installed and its release published.
+        /// </summary>
+        public static Installation Installed(UpdateServer server, long sequence, Dictionary<string, byte[]> extraFiles, params object[] configPairs)
+        {
+            var install = new Installation(server, new object[] { "allowedManagedRoots", new[] { "versions/1.20.1/runtime/", "versions/1.20.1/mods/", ProfileJson } }.Concat(configPairs).ToArray());
+            var managed = Managed();
+            byte[] release = install.Release("r" + sequence, sequence, managed);
+            var all = All(managed);
+            foreach (var file in extraFiles ?? new Dictionary<string, byte[]>()) all[file.Key] = file.Value;
+            install.Install(release, sequence, all);
+            server.Publish(install.Channel, release);
+            return install;
+        }
+
+        /// <summary>
+        /// The window's normal-mode builder after the identity: NativeLaunch.BuildPlan with the
+        /// resolved memory and the launcher's session folder.
+        /// </summary>
+        public static NativeLaunchPlan JavaPlan(LauncherEngine engine, string launcherRoot, string client, GameIdentity identity, CancellationToken token)
+        {
+            var options = new NativeLaunchOptions { MaxMemoryMiB = LaunchMemory(launcherRoot, false) };
+            return NativeLaunch.BuildPlan(client, engine.Config.minecraftProfile, identity, Path.Combine(launcherRoot, "data", "launch-sessions"), options, token, null);
+        }
+
+        /// <summary>
+        /// The arguments the stand-in javaw.exe recorded, once it has exited.
+        /// </summary>
+        public static string[] JavawArguments(Installation install, Process java)
+        {
+            return WaitAndRead(java, Path.Combine(install.GenerationDirectory, "versions", "1.20.1", "javaw-arguments.txt")).Split('\n');
+        }
+
         public static string WaitAndRead(Process process, string file)
         {
             Assert(process.WaitForExit(30000), "the started program did not exit");

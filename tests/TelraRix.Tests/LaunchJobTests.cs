@@ -66,29 +66,23 @@ namespace TelraRix.Tests
         [Fact]
         public void OfflineStartRunsTheBundledJavaWithTheResolvedMemory()
         {
-            using (var install = new Installation(server, "allowedManagedRoots", new[] { "versions/1.20.1/runtime/", "versions/1.20.1/mods/", GameTree.ProfileJson }))
+            using (var install = GameTree.Installed(server, 4, null))
             {
-                var managed = GameTree.Managed();
-                byte[] release = install.Release("r4", 4, managed);
-                install.Install(release, 4, GameTree.All(managed));
-                server.Publish(install.Channel, release);
                 var engine = install.Engine();
-                int heap = GameTree.LaunchMemory(install.Root.Root, false);
-                string sessions = Path.Combine(install.Root.Root, "data", "launch-sessions");
-                NativeLaunchPlan plan = null;
-
+                string[] classPath = null;
                 Process java = engine.LaunchJavaPrepared(CancellationToken.None, null, (dir, token, current) =>
                 {
-                    plan = NativeLaunch.BuildPlan(dir, engine.Config.minecraftProfile, GameIdentity.CreateOffline("Alex_2"), sessions, new NativeLaunchOptions { MaxMemoryMiB = heap }, token, null);
+                    NativeLaunchPlan plan = GameTree.JavaPlan(engine, install.Root.Root, dir, GameIdentity.CreateOffline("Alex_2"), token);
+                    classPath = plan.ClassPath;
                     return plan.StartInfo;
                 }, null);
 
-                string[] arguments = GameTree.WaitAndRead(java, Path.Combine(install.GenerationDirectory, "versions", "1.20.1", "javaw-arguments.txt")).Split('\n');
-                Assert.Equal(10240, heap);
+                string[] arguments = GameTree.JavawArguments(install, java);
+                Assert.Equal(10240, GameTree.LaunchMemory(install.Root.Root, false));
                 Assert.Contains("-Xmx10240M", arguments);
                 Assert.Contains(GameTree.MainClass, arguments);
-                Assert.Contains(string.Join(";", plan.ClassPath), arguments);
-                Assert.Contains(Path.Combine(install.GenerationDirectory, "libraries", "com", "example", "lib", "1.0", "lib-1.0.jar"), plan.ClassPath);
+                Assert.Contains(string.Join(";", classPath), arguments);
+                Assert.Contains(Path.Combine(install.GenerationDirectory, "libraries", "com", "example", "lib", "1.0", "lib-1.0.jar"), classPath);
                 Assert.Equal("Alex_2", arguments[Array.IndexOf(arguments, "--username") + 1]);
             }
         }
@@ -96,16 +90,9 @@ namespace TelraRix.Tests
         [Fact]
         public void ContinueToPclWritesTheMemorySettingThenRefusesAnUnpinnedPcl()
         {
-            using (var install = new Installation(server, "officialLoginProvider", "pcl", "pclRelativePath", PclLaunchProvider.RelativePath, "pclSha256", PclLaunchProvider.Sha256,
-                "allowedManagedRoots", new[] { "versions/1.20.1/runtime/", "versions/1.20.1/mods/", GameTree.ProfileJson }))
+            var pclFiles = new Dictionary<string, byte[]> { { PclLaunchProvider.RelativePath, new byte[PclLaunchProvider.Size] }, { "PCL/Setup.ini", Encoding.UTF8.GetBytes("UiCustomType:0\r\n") } };
+            using (var install = GameTree.Installed(server, 5, pclFiles, "officialLoginProvider", "pcl", "pclRelativePath", PclLaunchProvider.RelativePath, "pclSha256", PclLaunchProvider.Sha256))
             {
-                var managed = GameTree.Managed();
-                byte[] release = install.Release("r5", 5, managed);
-                var all = GameTree.All(managed);
-                all[PclLaunchProvider.RelativePath] = new byte[PclLaunchProvider.Size];
-                all["PCL/Setup.ini"] = Encoding.UTF8.GetBytes("UiCustomType:0\r\n");
-                install.Install(release, 5, all);
-                server.Publish(install.Channel, release);
                 var engine = install.Engine();
 
                 var error = Assert.Throws<LauncherException>(() => engine.PrepareAndLaunchPcl(CancellationToken.None, null, null, null, GameTree.LaunchMemory(install.Root.Root, false)));

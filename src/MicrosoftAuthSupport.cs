@@ -16,7 +16,7 @@ using System.Web.Script.Serialization;
 namespace TelraRix
 {
     /// <summary>
-    /// An account whose Java ownership and profile were verified. ToString never shows the token.
+    /// An account whose Java ownership and profile were verified.
     /// </summary>
     public sealed class VerifiedMinecraftAccount
     {
@@ -27,7 +27,6 @@ namespace TelraRix
         public string Xuid { get; set; }
         public string ClientId { get; set; }
         public string UserType { get { return "msa"; } }
-        public override string ToString() { return "Verified Microsoft Minecraft account (token redacted)"; }
     }
 
     public sealed class AuthStatus

@@ -126,6 +126,26 @@ namespace TelraRix.Tests
         }
 
         [Fact]
+        public void TheNativeTransportReturnsEveryStatusButRefusesRedirectsPlainHttpAndDeadHosts()
+        {
+            string channel = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            server.Serve(channel, "answer.json", Encoding.UTF8.GetBytes("{\"ok\":true}"));
+            var transport = new NativeAuthHttpTransport();
+            Func<string, AuthHttpResponse> get = url => transport.Send("GET", new Uri(url), null, null, new System.Collections.Generic.Dictionary<string, string> { { "Authorization", "Bearer x" } }, CancellationToken.None);
+            string site = "https://127.0.0.1:" + server.Port + "/" + channel;
+
+            AuthHttpResponse found = get(site + "/answer.json");
+            Assert.Equal(200, found.StatusCode);
+            Assert.Equal("{\"ok\":true}", Encoding.UTF8.GetString(found.Body));
+            Assert.Equal(404, get(site + "/missing.json").StatusCode);
+            Assert.Equal("AUTH_REDIRECT_BLOCKED", Assert.Throws<MicrosoftAuthException>(() => get(site)).Code);
+            Assert.Equal("AUTH_ENDPOINT_INVALID", Assert.Throws<MicrosoftAuthException>(() => get("http://127.0.0.1:" + server.Port + "/" + channel + "/answer.json")).Code);
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start(); int closed = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            Assert.Equal("AUTH_NETWORK_UNAVAILABLE", Assert.Throws<MicrosoftAuthException>(() => get("https://127.0.0.1:" + closed + "/")).Code);
+        }
+
+        [Fact]
         public void RememberedNicknameAndLoginModeComeBackWithTheRecentList()
         {
             using (var root = new TestRoot())

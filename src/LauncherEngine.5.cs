@@ -696,17 +696,17 @@ namespace TelraRix
                     // read. The WebException that the abort raises is reported as the cancellation.
                     try
                     {
-                    using (token.Register(request.Abort))
-                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-                    {
-                        // Status must be 200. Content-Length is compared only when the server
-                        // sends it; -1 means unknown, and the final hash check still applies.
-                        if (response.StatusCode != HttpStatusCode.OK ||
-                            (response.ContentLength >= 0 && response.ContentLength != file.size))
-                            throw new LauncherException("增量下载响应长度或状态无效。");
-                        using (Stream stream = response.GetResponseStream())
-                        { CopyBounded(stream, output, file, token, progress, prior, total, "download", "下载 "); }
-                    }
+                        using (token.Register(request.Abort))
+                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                        {
+                            // Status must be 200. Content-Length is compared only when the server
+                            // sends it; -1 means unknown, and the final hash check still applies.
+                            if (response.StatusCode != HttpStatusCode.OK ||
+                                (response.ContentLength >= 0 && response.ContentLength != file.size))
+                                throw new LauncherException("增量下载响应长度或状态无效。");
+                            using (Stream stream = response.GetResponseStream())
+                            { CopyBounded(stream, output, file, token, progress, prior, total, "download", "下载 "); }
+                        }
                     }
                     catch (WebException) when (token.IsCancellationRequested) { token.ThrowIfCancellationRequested(); }
                 }

@@ -108,10 +108,9 @@ namespace TelraRix.Tests
 
         public static string WaitAndRead(Process process, string file)
         {
-            Assert(process.WaitForExit(30000), "the started program did not exit");
+            if (!process.WaitForExit(30000)) throw new InvalidOperationException("the started program did not exit");
             return File.ReadAllText(file);
         }
 
-        static void Assert(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
     }
 }

@@ -25,7 +25,7 @@ namespace TelraRix.Tests
         static readonly Dictionary<string, byte[]> R2 = Files(TestRoot.JavaPath, "java-2", ModA, "mod-a-2", ModB, "mod-b", ModC, "mod-c");
 
         /// <summary>
-        /// An installation of r1 whose server publishes the given release.
+        /// An installation of r1, with a player file beside the managed ones, whose server publishes r2.
         /// </summary>
         Installation InstalledR1(out byte[] r2)
         {

@@ -177,7 +177,7 @@ namespace TelraRix
 
         public void WriteRefreshToken(string applicationClientId, string refreshToken)
         {
-            if (string.IsNullOrEmpty(refreshToken)) throw new MicrosoftAuthException("AUTH_REFRESH_UNAVAILABLE", "微软未提供可记住的登录凭据，本次登录不会被记住。");
+            if (string.IsNullOrEmpty(refreshToken)) throw new MicrosoftAuthException("AUTH_REFRESH_UNAVAILABLE", "微软未提供可记住的登录凭据，本次登录未完成；请取消“记住登录”后重新登录。");
             CheckPath();
             string pending = Path.Combine(directory, ".microsoft-session-" + Guid.NewGuid().ToString("N") + ".tmp");
             try

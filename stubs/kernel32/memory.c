@@ -1,6 +1,7 @@
 /* Stand-in for Windows kernel32!GlobalMemoryStatusEx, which Mono does not have: fills the
- * MEMORYSTATUSEX layout that MemoryPolicy and NativeLaunch pass in from this machine's real
- * memory (sysconf), so the launcher's memory policy sees the true total. Mapped for TelraRix.exe
+ * MEMORYSTATUSEX layout that MemoryPolicy.GetTotalPhysicalMiB passes in from this machine's real
+ * memory (sysconf), so the launcher's memory policy sees the true total. It is the only caller:
+ * NativeLaunch declares its own import but never calls it. Mapped for TelraRix.exe
  * under Mono by the <dllmap> in TelraRix.exe.config beside it in the test output. */
 #include <stdint.h>
 #include <unistd.h>

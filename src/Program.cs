@@ -402,8 +402,8 @@ namespace TelraRix
                 // on during plan building makes RequireChecked throw.
                 if (!currentVersion)
                     RequireChecked(m);
-                else
-                    CurrentVersionBound(m, ReadState(), token);
+                else if (!CurrentVersionBound(m, ReadState(), token))
+                    throw new LauncherException("已安装版本状态刚刚改变或签名已过期，请重新检查更新。");
                 EnsureClientClosed(dir);
                 token.ThrowIfCancellationRequested();
                 ManifestFile launchEntry = m.files.First(f => string.Equals(f.path, Config.launchRelativePath, StringComparison.OrdinalIgnoreCase));

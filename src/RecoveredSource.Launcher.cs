@@ -40,8 +40,8 @@ namespace TelraRix
 
         public void SetActivity(bool value)
         {
-            active = false;
-            timer.Stop();
+            active = value;
+            if (value) timer.Start(); else timer.Stop();
             InvalidateVisual();
         }
 

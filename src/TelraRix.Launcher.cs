@@ -375,7 +375,7 @@ namespace TelraRix {
     token.ThrowIfCancellationRequested();
     // Binding is checked again because beforeLaunch and the settings writers changed files inside
     // the active folder.
-    if(currentBound){CurrentVersionBound(checkedManifest,ReadState(),token);VerifySelectedProfile(active,token);}else RequireChecked(checkedManifest);EnsureClientClosed(active);
+    if(currentBound){if(!CurrentVersionBound(checkedManifest,ReadState(),token))throw new LauncherException("已安装版本状态刚刚改变或签名已过期，请重新检查更新。");VerifySelectedProfile(active,token);}else RequireChecked(checkedManifest);EnsureClientClosed(active);
     VerifyPclEntry(entry,token);
     // Starts the executable directly, without arguments, with the active generation as its working
     // directory.

@@ -100,11 +100,11 @@ namespace TelraRix {
    var temporary=Path.Combine(cacheRoot,f.sha256+"."+Guid.NewGuid().ToString("N")+".assemble.part");EnsureNoReparse(temporary);
    // Passing prior plus bytes already fetched keeps overall progress rising across chunks. A chunk
    // that is already cached still advances it by its full size.
-   try{var chunkFiles=new List<string>();long assembled_bytes=0;for(int i=0;i<f.chunks.Length;i++){token.ThrowIfCancellationRequested();var c=f.chunks[i];
+   try{var chunkFiles=new List<string>();long assembledBytes=0;for(int i=0;i<f.chunks.Length;i++){token.ThrowIfCancellationRequested();var c=f.chunks[i];
       // The one-based "(分片 i/n)" label is only used in messages. Verification uses the chunk's own
       // size and hash.
       var chunk=new ManifestFile{path=f.path+"（分片 "+(i+1).ToString(CultureInfo.InvariantCulture)+"/"+f.chunks.Length.ToString(CultureInfo.InvariantCulture)+"）",size=c.size,sha256=c.sha256,url=c.url};
-      chunkFiles.Add(GetDownloadedBlob(chunk,".chunk",token,progress,prior+assembled_bytes,total));assembled_bytes+=c.size;
+      chunkFiles.Add(GetDownloadedBlob(chunk,".chunk",token,progress,prior+assembledBytes,total));assembledBytes+=c.size;
      }
      token.ThrowIfCancellationRequested();long copied=0;
      // Each chunk is hashed again while being copied, so a cache file changed after download fails
@@ -160,11 +160,11 @@ namespace TelraRix {
   }
   void CopyBounded(Stream input,Stream output,ManifestFile f,CancellationToken token,Action<UpdateProgress> progress,long prior,long total,string phase="download",string label="下载 "){
    var buffer=new byte[MaxChunksPerFile];long copied=0;int read;var clock=Stopwatch.StartNew();
-   var label_text=label+f.path;
+   var labelText=label+f.path;
    // A block that would exceed the manifest size is rejected before it is written: with size 10,
    // copied 8 and read 4, 8>6 throws. Progress is reported on the first block, on completion and
    // otherwise at most every 100 ms.
-   while((read=input.Read(buffer,0,buffer.Length))>0){token.ThrowIfCancellationRequested();if(copied>f.size-read)throw new LauncherException("下载内容超过清单大小："+f.path);output.Write(buffer,0,read);copied+=read;if(copied==read||copied==f.size||clock.ElapsedMilliseconds>=100){Report(progress,phase,label_text,prior+copied,total);clock.Restart();}}
+   while((read=input.Read(buffer,0,buffer.Length))>0){token.ThrowIfCancellationRequested();if(copied>f.size-read)throw new LauncherException("下载内容超过清单大小："+f.path);output.Write(buffer,0,read);copied+=read;if(copied==read||copied==f.size||clock.ElapsedMilliseconds>=100){Report(progress,phase,labelText,prior+copied,total);clock.Restart();}}
    token.ThrowIfCancellationRequested();if(copied!=f.size)throw new LauncherException("下载不完整："+f.path);
   }
   byte[] FetchSmall(Uri uri,int max,CancellationToken token){

@@ -239,12 +239,12 @@ namespace TelraRix
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }
 
-/// <summary>
-/// FileShare.None means a second opener gets IOException, which is reported as another operation in
-/// progress. The lease lasts until the caller disposes the returned stream. Recovery runs only
-/// while the lease is held, and the lease is released if recovery throws.
-/// </summary>
-private FileStream AcquireLease(Action<UpdateProgress> recoveryProgress = null)
+        /// <summary>
+        /// FileShare.None means a second opener gets IOException, which is reported as another operation in
+        /// progress. The lease lasts until the caller disposes the returned stream. Recovery runs only
+        /// while the lease is held, and the lease is released if recovery throws.
+        /// </summary>
+        private FileStream AcquireLease(Action<UpdateProgress> recoveryProgress = null)
         {
             string lockPath = Path.Combine(data, "operation.lock"); EnsureNoReparse(lockPath);
             FileStream lease; try { lease = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
@@ -487,8 +487,8 @@ private FileStream AcquireLease(Action<UpdateProgress> recoveryProgress = null)
             var pending = new Stack<string>(); pending.Push(directory);
             while (pending.Count > 0)
             {
-                string current2 = pending.Pop(); EnsureNoReparse(current2); directories.Add(current2);
-                foreach (string child in Directory.GetDirectories(current2)) { EnsureNoReparse(child); pending.Push(child); }
+                string folder = pending.Pop(); EnsureNoReparse(folder); directories.Add(folder);
+                foreach (string child in Directory.GetDirectories(folder)) { EnsureNoReparse(child); pending.Push(child); }
             }
             ValidateRetentionTarget(directory);
             foreach (string path in files.OrderBy(p => p.Length))
@@ -550,9 +550,9 @@ private FileStream AcquireLease(Action<UpdateProgress> recoveryProgress = null)
                 // copied. This keeps the source generation's markers, such as .ln-manifest.json
                 // and .ln-generation.json, out of the new tree.
                 if (rel.StartsWith(".ln-", StringComparison.Ordinal)) continue;
-                string target2 = SafeLocalPath(target, rel); CreateSafeDirectory(Path.GetDirectoryName(target2));
+                string destination = SafeLocalPath(target, rel); CreateSafeDirectory(Path.GetDirectoryName(destination));
                 using (FileStream input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (FileStream output = new FileStream(target2, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     byte[] buffer = new byte[64 * 1024]; int read;
                     while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
@@ -591,11 +591,11 @@ private FileStream AcquireLease(Action<UpdateProgress> recoveryProgress = null)
             }
         }
 
-/// <summary>
-/// For example, parent "D:\g\" and file "D:\g\mods\a.jar" give "mods/a.jar". The file must lie
-/// under parent for the offset to be meaningful.
-/// </summary>
-private static string Relative(string parent, string file) { return file.Substring(parent.TrimEnd(Path.DirectorySeparatorChar).Length + 1).Replace(Path.DirectorySeparatorChar, '/'); }
+        /// <summary>
+        /// For example, parent "D:\g\" and file "D:\g\mods\a.jar" give "mods/a.jar". The file must lie
+        /// under parent for the offset to be meaningful.
+        /// </summary>
+        private static string Relative(string parent, string file) { return file.Substring(parent.TrimEnd(Path.DirectorySeparatorChar).Length + 1).Replace(Path.DirectorySeparatorChar, '/'); }
 
         /// <summary>
         /// Strict UTF-8 decoding throws on invalid bytes, and a leading BOM is removed before
@@ -677,11 +677,11 @@ private static string Relative(string parent, string file) { return file.Substri
             return true;
         }
 
-/// <summary>
-/// Returns false only when the records check fails; reaching true also requires VerifyStrictRoots
-/// to return without throwing.
-/// </summary>
-private bool VerifyGenerationPure(string directory, Manifest manifest, CancellationToken token, Action<UpdateProgress> progress)
+        /// <summary>
+        /// Returns false only when the records check fails; reaching true also requires VerifyStrictRoots
+        /// to return without throwing.
+        /// </summary>
+        private bool VerifyGenerationPure(string directory, Manifest manifest, CancellationToken token, Action<UpdateProgress> progress)
         {
             if (!VerifyManagedRecords(directory, manifest, token, progress)) return false;
             Report(progress, "inspect", "检查受管目录中的文件", 0, 0);

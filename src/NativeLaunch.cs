@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 
 namespace TelraRix
 {
-    // Final native Java 21 launch builder. It turns a verified third-party client
+    // Native Java 21 launch builder. It turns a verified third-party client
     // generation into an explicit argument list and never relies on a hand-written JAVA.exe command.
     public static class NativeLaunch
     {
@@ -108,12 +108,12 @@ namespace TelraRix
                     if (classifier.StartsWith("natives-", StringComparison.Ordinal) && nativeArchiveKeys.Add(path))
                         natives.Add(new NativeArchive { Path = path, Excludes = Excludes(library) });
                 }
-                Dictionary<string, object> naturalSelectors = Dict(Get(library, "natives"), false);
-                if (naturalSelectors != null && Get(naturalSelectors, "windows") != null)
+                Dictionary<string, object> nativeSelectors = Dict(Get(library, "natives"), false);
+                if (nativeSelectors != null && Get(nativeSelectors, "windows") != null)
                 {
                     // ${arch} becomes "32" or "64" from the Java executable's PE machine type. For
                     // example, "natives-windows-${arch}" becomes "natives-windows-64".
-                    string nativeName = Convert.ToString(Get(naturalSelectors, "windows"), CultureInfo.InvariantCulture)
+                    string nativeName = Convert.ToString(Get(nativeSelectors, "windows"), CultureInfo.InvariantCulture)
                         .Replace("${arch}", platform.Bits);
                     Dictionary<string, object> classifiers = downloads == null ? null : Dict(Get(downloads, "classifiers"), false);
                     Dictionary<string, object> nativeMeta = classifiers == null ? null : Dict(Get(classifiers, nativeName), false);
@@ -597,11 +597,11 @@ namespace TelraRix
                         // have identical content.
                         if (relative.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) && relative.IndexOf('/') >= 0)
                         {
-                            string name2 = Path.GetFileName(relative);
-                            string destination2 = SafePath(target, name2);
-                            if (installed.TryGetValue(name2, out existing))
+                            string flatName = Path.GetFileName(relative);
+                            string flatDestination = SafePath(target, flatName);
+                            if (installed.TryGetValue(flatName, out existing))
                             { if (existing != hash) throw new NativeLaunchException("native DLL 名称冲突。"); }
-                            else { File.Copy(destination, destination2, false); installed.Add(name2, hash); }
+                            else { File.Copy(destination, flatDestination, false); installed.Add(flatName, hash); }
                         }
                     }
                 }

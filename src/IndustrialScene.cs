@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using System.Web.Script.Serialization;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 namespace TelraRix
 {
     public sealed class IndustrialScene : FrameworkElement
@@ -20,7 +21,7 @@ namespace TelraRix
         private DispatcherTimer timer;
         private double scan;
         private bool active;
-        private System.Windows.Media.Imaging.BitmapSource cityAsset;
+        private BitmapSource cityAsset;
 
         public IndustrialScene()
         {
@@ -28,7 +29,7 @@ namespace TelraRix
             // OnLoad reads the whole image into memory at EndInit, and Freeze lets the bitmap be
             // shared across threads. If loading fails, cityAsset stays null and the painted
             // backdrop is used instead.
-            try { if (File.Exists(asset)) { var image = new System.Windows.Media.Imaging.BitmapImage(); image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.UriSource = new Uri(asset, UriKind.Absolute); image.EndInit(); image.Freeze(); cityAsset = image; } } catch { }
+            try { if (File.Exists(asset)) { var image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad; image.UriSource = new Uri(asset, UriKind.Absolute); image.EndInit(); image.Freeze(); cityAsset = image; } } catch { }
             timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(160) };
             // scan moves 0.016 per 160 ms tick and wraps at 1.0. One top-to-bottom sweep takes
             // about 63 ticks, roughly 10 seconds.
@@ -77,7 +78,7 @@ namespace TelraRix
                 d.DrawLine(new Pen(new SolidColorBrush(Color.FromArgb(35, 174, 205, 197)), .6), new Point(0, y), new Point(w, y));
             }
         }
-        private static void DrawAssetBackdrop(DrawingContext d, double w, double h, System.Windows.Media.Imaging.BitmapSource asset)
+        private static void DrawAssetBackdrop(DrawingContext d, double w, double h, BitmapSource asset)
         {
             // UniformToFill covers the whole area, cropping the centred image rather than letting
             // it show bars.

@@ -174,7 +174,7 @@ namespace TelraRix
         /// Emits a zero-length progress report named by point, marking each transaction boundary
         /// for the listener.
         /// </summary>
-        private void TransactionCheckpoint(System.Action<UpdateProgress> progress, string point)
+        private void TransactionCheckpoint(Action<UpdateProgress> progress, string point)
         {
             Report(progress, "transaction-checkpoint", point, 0, 0);
         }
@@ -367,8 +367,8 @@ namespace TelraRix
             // of a wrapped value.
             long payload = operations.Where(o => o.newExists).Sum(o => o.newSize);
             long required = checked(payload + MaxChunkBytes +
-                (long)active.RawBytes.Length + (long)active.Signature.Length +
-                (long)selected.RawBytes.Length + (long)selected.Signature.Length + 32L * 1024L * 1024L);
+                active.RawBytes.Length + active.Signature.Length +
+                selected.RawBytes.Length + selected.Signature.Length + 32L * 1024L * 1024L);
             DriveInfo drive = new DriveInfo(Path.GetPathRoot(directory));
             // The MB figure rounds up: 1 byte reports 1 MB and 1048577 bytes reports 2 MB.
             if (drive.AvailableFreeSpace < required)

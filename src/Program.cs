@@ -45,7 +45,7 @@ namespace TelraRix {
     var serializer=new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=1048576,RecursionLimit=32};
     // Invalid UTF-8 throws here and is reported as non_json_error_response.
     string text=new System.Text.UTF8Encoding(false,true).GetString(body);
-    var document=serializer.DeserializeObject(text) as System.Collections.Generic.Dictionary<string,object>;
+    var document=serializer.DeserializeObject(text) as Dictionary<string,object>;
     if(document==null)return "non_object_error_response";
     // Keys are tried in this order. A missing or non-string value, or a string that matches
     // nothing, moves on to the next key.

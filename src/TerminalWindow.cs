@@ -57,7 +57,7 @@ public sealed class TerminalWindow : Window {
   Closing+=delegate(object s,System.ComponentModel.CancelEventArgs e){ if(intro!=null) intro.Dispose(); if(busy){ closeRequested=true; e.Cancel=true; if(cancel!=null&&Interlocked.CompareExchange(ref commitSeen,0,0)==0)cancel.Cancel(); if(authDialog!=null)authDialog.Close(); detail.Text="正在安全结束操作，完成后自动关闭。"; } };
   Closed+=delegate{closed=true;if(intro!=null)intro.Dispose();auth.Dispose();if(authDialog!=null)authDialog.Close();}; LoadIdentity(); LoadMemory(); RefreshVersion(); SetBusy(false); Loaded+=OnLoaded; mode.Text=engine.IsTestMode?"隔离功能验证":PclMode?"PCL 正版启动":"独立离线启动";
   notice.Text=engine.IsTestMode?"隔离验证 · 只运行标记程序，不启动 Minecraft":string.IsNullOrWhiteSpace(engine.Config.manifestUrl)?"更新服务未配置 · 开始游戏暂不可用":"启动时自动核对官网版本";
-  try{intro=new StartupIntro(((Grid)Content),(FrameworkElement)Find<Grid>("HeroPanel"),(FrameworkElement)Find<Grid>("Scene"),Find<Image>("ServerLogo").Source);intro.Prepare();}catch{if(intro!=null)intro.Dispose();}}
+  try{intro=new StartupIntro(((Grid)Content),Find<Grid>("HeroPanel"),Find<Grid>("Scene"),Find<Image>("ServerLogo").Source);intro.Prepare();}catch{if(intro!=null)intro.Dispose();}}
  /// <summary>
  /// The file is refused if it is a reparse point or larger than 1 MiB. An empty id is returned when
  /// the file has no client id.
@@ -67,7 +67,7 @@ public sealed class TerminalWindow : Window {
  sealed class MemoryChoiceItem { public int RequestedMiB; public string Label; public override string ToString() { return Label; } }
  enum UpdateCheckState { Unknown, Checking, Required, Current, Failed }
  T Find<T>(string n) where T:FrameworkElement{return (T)((FrameworkElement)Content).FindName(n);} async void OnLoaded(object sender,RoutedEventArgs e){
-  try{if(intro==null)intro=new StartupIntro((Grid)Content,(FrameworkElement)Find<Grid>("HeroPanel"),(FrameworkElement)Find<Grid>("Scene"),Find<Image>("ServerLogo").Source);intro.Start();}catch{if(intro!=null)intro.Dispose();}
+  try{if(intro==null)intro=new StartupIntro((Grid)Content,Find<Grid>("HeroPanel"),Find<Grid>("Scene"),Find<Image>("ServerLogo").Source);intro.Start();}catch{if(intro!=null)intro.Dispose();}
   if(engine.IsTestMode){ if(testNickname!=null){identityMode.SelectedIndex=0;nicknameBox.Text=testNickname;lastOfflineName=testNickname;} if(testHistory!=null){identityMode.SelectedIndex=0;nicknameBox.SelectedItem=testHistory;lastOfflineName=nicknameBox.Text;} if(testMicrosoft)identityMode.SelectedIndex=1;UpdateIdentityHint();if(testRemember)RememberIdentity(); await CheckFlow();
   // The update task is started first so that busy is already true. The simulated clicks that
   // follow must then be rejected by the busy guards.

@@ -367,7 +367,7 @@ namespace TelraRix {
     if(!usable||currentBound){ResetKnownConnectorCache(active,checkedManifest,token,progress);VerifyFastModsAndStrictRoots(active,checkedManifest,token);}
     if(!currentBound)RequireChecked(checkedManifest);EnsureClientClosed(active);
     // The entry must be present with the expected size before any settings are written.
-    var entry=SafePath(active,"Plain Craft Launcher.exe");if(!EntryPresent(entry,5980160))throw new LauncherException("随包 PCL 入口缺失或大小不符。");
+    var entry=SafePath(active,PclLaunchProvider.RelativePath);if(!EntryPresent(entry,PclLaunchProvider.Size))throw new LauncherException("随包 PCL 入口缺失或大小不符。");
     var version=SafePath(active,"versions/"+Config.minecraftProfile+"/"+Config.minecraftProfile+".json");if(!File.Exists(version))throw new LauncherException("配套 Minecraft 版本文件缺失，未打开 PCL。");
     token.ThrowIfCancellationRequested();if(beforeLaunch!=null)beforeLaunch(active,token);
     ApplyPclPresentation(active,token,progress);
@@ -392,7 +392,7 @@ namespace TelraRix {
   /// right before it is started.
   /// </summary>
   private void VerifyPclEntry(string entry,CancellationToken token){
-   var expected=new ManifestFile{path="Plain Craft Launcher.exe",size=5980160,sha256="6b6e1260cb5a1d6a303855f1c60cab3d0bc1aebba7e40a964180188b271e7386"};
+   var expected=new ManifestFile{path=PclLaunchProvider.RelativePath,size=PclLaunchProvider.Size,sha256=PclLaunchProvider.Sha256};
    if(!FileMatches(entry,expected,token,null))throw new LauncherException("随包原版 PCL 缺失或被修改，未打开正版入口；请恢复完整配套包。");
   }
  }

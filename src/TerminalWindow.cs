@@ -106,7 +106,7 @@ public sealed class TerminalWindow : Window {
    memoryChoice.Items.Add(new MemoryChoiceItem{RequestedMiB=0,Label=recommended>0?"自动（沿用推荐 "+(recommended/1024)+" GB）":"自动（需先确认本机内存）"});
    // Choices run from 2048 MiB upward in 1024 MiB steps up to the hardware maximum, filtered by
    // MemoryPolicy.IsSelectable. RequestedMiB 0 in the first item means automatic.
-   for(int mebibytes=2048;mebibytes<=maximum;mebibytes+=1024)if(MemoryPolicy.IsSelectable(mebibytes))memoryChoice.Items.Add(new MemoryChoiceItem{RequestedMiB=mebibytes,Label=(mebibytes/1024)+" GB"+(mebibytes==10240?"（默认）":"")});
+   for(int mebibytes=MemoryPolicy.Minimum;mebibytes<=maximum;mebibytes+=1024)if(MemoryPolicy.IsSelectable(mebibytes))memoryChoice.Items.Add(new MemoryChoiceItem{RequestedMiB=mebibytes,Label=(mebibytes/1024)+" GB"+(mebibytes==MemoryPolicy.Default?"（默认）":"")});
    try{savedMemoryMiB=memoryPreferences.Load();memoryPreferencesInvalid=false;SelectSavedMemory();memorySaveStatus.Text="选择后自动保存，下次启动生效。";}
    catch{savedMemoryMiB=0;memoryPreferencesInvalid=true;memoryChoice.SelectedIndex=-1;memorySaveStatus.Text="内存设置无法读取，请重新选择后保存。";}
   }finally{loadingMemory=false;}

@@ -46,14 +46,10 @@ namespace TelraRix
         public MicrosoftLoginService(string applicationClientId, IAuthHttpTransport transport, IAuthClock authClock, IMicrosoftTokenStore tokenStore)
         {
             ApplicationClientId = (applicationClientId ?? "").Trim();
-            http = transport ?? throwArg("transport");
-            clock = authClock ?? throwClock();
-            store = tokenStore ?? throwStore();
+            http = transport ?? throw new ArgumentNullException("transport");
+            clock = authClock ?? throw new ArgumentNullException("authClock");
+            store = tokenStore ?? throw new ArgumentNullException("tokenStore");
         }
-
-        private static IAuthHttpTransport throwArg(string arg) { throw new ArgumentNullException(arg); }
-        private static IAuthClock throwClock() { throw new ArgumentNullException("authClock"); }
-        private static IMicrosoftTokenStore throwStore() { throw new ArgumentNullException("tokenStore"); }
 
         public Task<VerifiedMinecraftAccount> SignInAsync(bool rememberLogin, Action<DeviceCodePrompt> showCode, CancellationToken token, Action<AuthStatus> status)
         {
@@ -435,8 +431,7 @@ namespace TelraRix
             // optional claim that is missing yields an empty string, while a required one must
             // match the token character set.
             object claims; Dictionary<string, object> display = data.TryGetValue("DisplayClaims", out claims) ? claims as Dictionary<string, object> : null;
-            object arrayObject = display != null && display.TryGetValue("xui", out claims) ? claims as object[] : null;
-            object[] array = arrayObject != null ? (object[])arrayObject : null;
+            object[] array = display != null && display.TryGetValue("xui", out claims) ? claims as object[] : null;
             var first = array != null && array.Length == 1 ? array[0] as Dictionary<string, object> : null;
             if (first == null) { if (required) throw BadResponse(); return ""; }
             string value = OptionalText(first, name, 128);

@@ -103,7 +103,8 @@ namespace TelraRix
             {
                 // An oversized file is rejected before it is read. The strict decoder throws on
                 // invalid UTF-8.
-                if (new FileInfo(path).Length > 16 * 1024) throw new InvalidDataException();                string text = new UTF8Encoding(false, true).GetString(File.ReadAllBytes(path));
+                if (new FileInfo(path).Length > 16 * 1024) throw new InvalidDataException();
+                string text = new UTF8Encoding(false, true).GetString(File.ReadAllBytes(path));
                 var raw = json.DeserializeObject(text) as Dictionary<string, object>;
                 object version;
                 // The untyped parse comes first because typed Deserialize would keep the
